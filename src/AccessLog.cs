@@ -220,10 +220,10 @@ public sealed class InMemoryAccessLogStore(TimeProvider time) : IAccessLogStore
     return Task.CompletedTask;
   }
 
-  public Task<IReadOnlyList<BlockedRequest>> LatestBlockedAsync(Verdict? verdict, string search, int limit, CancellationToken cancellationToken = default)
+  public Task<IReadOnlyList<BlockedRequest>> LatestBlockedAsync(Verdict? verdict, string? search, int limit, CancellationToken cancellationToken = default)
   {
-    // An empty or blank search matches every request.
-    var find = search.Trim();
+    // No search, or an empty or blank one, matches every request.
+    var find = search?.Trim() ?? "";
     using var scope = _gate.EnterScope();
     return Task.FromResult<IReadOnlyList<BlockedRequest>>(
       _requests.Where(r => verdict is null || r.Verdict == verdict.Value.ToString())

@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using Misadex.IpAccess.Internal;
 using Microsoft.AspNetCore.Http;
 
 namespace Misadex.IpAccess;

@@ -270,7 +270,7 @@ public static class IpAccessRules
   /// </remarks>
   public static EntryProblem? CheckEntries(
     IReadOnlyCollection<IpEntry> entries,
-    bool onlyFromTheseAddresses)
+    bool onlyFromTheseAddresses = false)
   {
     // Every entry is checked one at a time before duplicates are looked for, so a faulty entry is
     // always reported ahead of a duplicate, even when the duplicate comes first in the list.

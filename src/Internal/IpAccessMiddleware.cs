@@ -93,7 +93,7 @@ internal sealed class IpAccessMiddleware
             Verdict restrictedVerdict = IpAccessRules.CheckRestrictedPath(
                 address, options.AlwaysAllowLocalhost, addresses.ToList());
 
-            if (restrictedVerdict == Verdict.Allow)
+            if (restrictedVerdict == Verdict.Allowed)
             {
                 await next(http);
             }
@@ -132,7 +132,7 @@ internal sealed class IpAccessMiddleware
         if (!signedIn
             && fence.Enabled
             && address is not null
-            && IpAccessRules.CheckGeneral(address, fence, this.lists) != Verdict.Allow)
+            && IpAccessRules.CheckGeneral(address, fence, this.lists) != Verdict.Allowed)
         {
             knownUser = await addressIndex.ContainsAsync(address, http.RequestAborted);
         }
@@ -140,7 +140,7 @@ internal sealed class IpAccessMiddleware
         Verdict verdict = IpAccessRules.Decide(
             address, options.AlwaysAllowLocalhost, user, fence, this.lists, knownUser);
 
-        if (verdict == Verdict.Allow)
+        if (verdict == Verdict.Allowed)
         {
             // A private-relay caller let in is still logged, so such visits can be seen.
             if (address is not null && this.lists.Lookup(address).IsPrivateRelay)
