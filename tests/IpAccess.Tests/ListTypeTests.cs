@@ -5,7 +5,7 @@ namespace Misadex.IpAccess.Tests;
 
 public class ListTypeTests
 {
-    private static IpRangeSet Ranges(params string[] lines) =>
+    internal static IpRangeSet Ranges(params string[] lines) =>
         IpRangeSet.Build(lines.Select(l => l.Split(' ')).Select(p => (IPNetwork.Parse(p[0]), p.Length > 1 ? p[1] : null)));
 
     [Theory]

@@ -249,8 +249,8 @@ internal sealed class Site : IAsyncDisposable
         string body = await response.Content.ReadAsStringAsync();
         if (response.StatusCode == HttpStatusCode.OK) return "in";
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
-        return Enum.GetValues<Verdict>().FirstOrDefault(v => v != Verdict.Allowed
-            && body.Contains(IpAccessText.Describe(v, null, English))).ToString();
+        return Enum.GetValues<Verdict>().Where(v => v != Verdict.Allowed && body.Contains(IpAccessText.Describe(v, null, English)))
+            .Select(v => v.ToString()).FirstOrDefault() ?? body;
     }
 
     /// <summary>Polls until <paramref name="done"/>, for work done in the background.</summary>
