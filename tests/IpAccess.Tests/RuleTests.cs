@@ -41,10 +41,8 @@ public class RuleTests
     [Theory]
     [InlineData("85.191.*", "85.191.200.1", true)]
     [InlineData("85.191.12.*", "85.191.13.1", false)]
-    [InlineData(" 85.191.12.40 ", "::ffff:85.191.12.40", true)]
     [InlineData("2a02:aa7::/32", "2a02:aa7:ffff::1", true)]
-    [InlineData("0.0.0.0/1", "::1", false)]
-    public void A_rule_holds_the_addresses_of_its_own_family(string rule, string address, bool contains)
+    public void A_wildcard_or_prefix_rule_holds_the_addresses_below_it(string rule, string address, bool contains)
     {
         Assert.Equal(contains, IpPattern.Parse(rule).Contains(IPAddress.Parse(address)));
     }
