@@ -24,8 +24,8 @@ internal sealed class IpRangeSet : IIpList
     public static IpRangeSet Build(IEnumerable<(IPNetwork Network, string? Country)> ranges)
     {
         var ordered = ranges
-            .Select(r => (Start: Number(r.Network.BaseAddress), End: Number(r.Network.BaseAddress) | HostBits(r.Network),
-                Parent: -1, Hit: new IpListHit(r.Country)))
+            .Select(r => (Start: Number(r.Network.BaseAddress), r.Network, r.Country))
+            .Select(r => (r.Start, End: r.Start | HostBits(r.Network), Parent: -1, Hit: new IpListHit(r.Country)))
             .OrderBy(r => r.Start).ThenByDescending(r => r.End)
             .ToArray();
 
