@@ -37,7 +37,7 @@ public class JobTests
             () => site.Get<IAccessLogStore>().PrivateRelayDaysAsync(7), days => days.Count > 0);
         Assert.Equal(["104.28.0.5"], Assert.Single(relay).Addresses);
 
-        await using Site noLists = await Site.StartAsync(settings: new() { ["IpAccess:Lists:Download"] = "false" });
+        await using Site noLists = await Site.StartAsync(settings: Site.NoDownload);
         await noLists.Get<IpAccessAdministration>().SavePolicyAsync(new IpAccessPolicy { GeoFencingEnabled = true, AllowedCountries = ["DK"] }, "admin");
         Assert.Equal("CannotCheck", await noLists.VisitAsync("85.191.12.40"));
     }
@@ -89,7 +89,7 @@ public class JobTests
             o.TimeZoneId = "Europe/Copenhagen";
             o.ClientIpClaimType = "ip";
             o.RestrictPath("/ops", _ => ["85.191.1.1"], culture => culture.Name + ": only from the office");
-        }, s => s.AddSingleton<TimeProvider>(time), new() { ["IpAccess:Lists:Download"] = "false" });
+        }, s => s.AddSingleton<TimeProvider>(time), Site.NoDownload);
 
         using var request = new HttpRequestMessage(HttpMethod.Get, "/ops");
         request.Headers.Add("X-Ip", "85.191.2.2");
@@ -118,7 +118,7 @@ public class JobTests
     public async Task Refusals_are_written_to_the_access_log_and_found_by_verdict_and_text()
     {
         await using Site site = await Site.StartAsync(o => o.RestrictPath("/ops", _ => ["85.191.1.1"]),
-            settings: new() { ["IpAccess:Lists:Download"] = "false" });
+            settings: Site.NoDownload);
         await site.VisitAsync("85.191.2.2", "/ops");
         await site.VisitAsync("85.191.3.3", "/ops/run");
         IAccessLogStore log = site.Get<IAccessLogStore>();
@@ -145,7 +145,7 @@ public class JobTests
         Assert.True(await site.Get<IpAccessAdministration>().CheckListsNowAsync());
 
         await using Site next = await Site.StartAsync(services: s => s.AddSingleton(store),
-            settings: new() { ["IpAccess:Lists:Download"] = "false" });
+            settings: Site.NoDownload);
         await next.ListsReadyAsync();
         Assert.True(next.Get<IpLists>().Lookup(IPAddress.Parse("85.191.100.7")).IsTor);
         Assert.False(await next.Get<IpAccessAdministration>().CheckListsNowAsync());

@@ -92,12 +92,13 @@ public class RuleTests
     [Fact]
     public void Entries_report_a_faulty_entry_before_a_duplicate_and_an_empty_list_only_where_it_locks_out()
     {
-        static IpEntry Entry(string ip, string description = "home") => new() { Ip = ip, Description = description };
-
-        Assert.Equal(EntryProblemKind.NotAPattern, IpAccessRules.CheckEntries([Entry("85.191.1.1"), Entry("85.191.1.1"), Entry("85.191")])?.Kind);
-        Assert.Equal(new EntryProblem(EntryProblemKind.Duplicate, "2a02:aa7::1"), IpAccessRules.CheckEntries([Entry("2a02:aa7::1"), Entry(" 2A02:AA7::1 ")]));
-        Assert.Equal(EntryProblemKind.DescriptionTooLong, IpAccessRules.CheckEntries([Entry("85.191.1.1", new string('a', 101))])?.Kind);
-        Assert.Null(IpAccessRules.CheckEntries([Entry("85.191.1.1", $" {new string('a', 100)} ")]));
+        Assert.Equal(EntryProblemKind.NotAPattern,
+            IpAccessRules.CheckEntries([Site.Entry("85.191.1.1"), Site.Entry("85.191.1.1"), Site.Entry("85.191")])?.Kind);
+        Assert.Equal(new EntryProblem(EntryProblemKind.Duplicate, "2a02:aa7::1"),
+            IpAccessRules.CheckEntries([Site.Entry("2a02:aa7::1"), Site.Entry(" 2A02:AA7::1 ")]));
+        Assert.Equal(EntryProblemKind.DescriptionTooLong,
+            IpAccessRules.CheckEntries([new IpEntry { Ip = "85.191.1.1", Description = new string('a', 101) }])?.Kind);
+        Assert.Null(IpAccessRules.CheckEntries([new IpEntry { Ip = "85.191.1.1", Description = $" {new string('a', 100)} " }]));
         Assert.Equal(EntryProblemKind.NoAddresses, IpAccessRules.CheckEntries([], onlyFromTheseAddresses: true)?.Kind);
         Assert.Null(IpAccessRules.CheckEntries([]));
     }

@@ -9,8 +9,6 @@ namespace Misadex.IpAccess.Tests;
 /// <summary>The refusals and error paths of the administration, the access log and the update job.</summary>
 public class ServiceTests
 {
-    private static readonly Dictionary<string, string?> NoDownload = new() { ["IpAccess:Lists:Download"] = "false" };
-
     private static FakeTimeProvider Clock() => new(new DateTimeOffset(2026, 12, 3, 8, 0, 0, TimeSpan.Zero));
 
     [Fact]
@@ -18,7 +16,7 @@ public class ServiceTests
     {
         FakeTimeProvider time = Clock();
         await using Site site = await Site.StartAsync(o => o.RestrictPathToStoredAddresses("/admin"),
-            s => s.AddSingleton<TimeProvider>(time), NoDownload);
+            s => s.AddSingleton<TimeProvider>(time), Site.NoDownload);
         IpAccessAdministration admin = site.Get<IpAccessAdministration>();
         var unknown = new IpAccessPolicy();
         unknown.PathAddresses["/account"] = [];
@@ -41,7 +39,7 @@ public class ServiceTests
     [Fact]
     public async Task A_persons_list_is_refused_over_a_newer_save_and_removed_when_empty_and_unrestricting()
     {
-        await using Site site = await Site.StartAsync(settings: NoDownload);
+        await using Site site = await Site.StartAsync(settings: Site.NoDownload);
         IpAccessAdministration admin = site.Get<IpAccessAdministration>();
         var anna = new PersonAddresses { Person = " anna ", Name = "Anna", Entries = [Site.Entry("85.191.1.1")] };
 
@@ -71,7 +69,7 @@ public class ServiceTests
     {
         var observer = new Observer();
         await using Site site = await Site.StartAsync(o => o.RestrictPath("/ops", _ => ["85.191.1.1"]),
-            s => s.AddSingleton<IIpAccessObserver>(observer), NoDownload);
+            s => s.AddSingleton<IIpAccessObserver>(observer), Site.NoDownload);
 
         for (int i = 0; i < 49; i++) await site.VisitAsync("85.191.2.2", "/ops");
         Assert.DoesNotContain(observer.Said, s => s.StartsWith("burst"));

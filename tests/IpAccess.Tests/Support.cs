@@ -184,6 +184,9 @@ internal sealed class Site : IAsyncDisposable
 {
     public static readonly CultureInfo English = CultureInfo.GetCultureInfo("en");
 
+    /// <summary>The settings of a site that downloads no lists.</summary>
+    public static readonly Dictionary<string, string?> NoDownload = new() { ["IpAccess:Lists:Download"] = "false" };
+
     private readonly IHost _host;
 
     private Site(IHost host, string folder)
