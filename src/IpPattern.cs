@@ -230,11 +230,12 @@ public sealed class IpPattern
         if (text.Contains(':'))
         {
             // A scoped address (fe80::1%3) is refused: a rule names an
-            // address, not the interface it came in on.
+            // address, not the interface it came in on. An IPv4-mapped one
+            // becomes the IPv4 address it is, as clients are matched.
             return !text.Contains('%')
                 && IPAddress.TryParse(text, out IPAddress? v6)
                 && v6.AddressFamily == AddressFamily.InterNetworkV6
-                    ? v6
+                    ? Normalize(v6)
                     : null;
         }
 

@@ -231,6 +231,7 @@ public class JobTests
         UserAddresses office = new IpRestriction { OnlyFromTheseAddresses = true, Entries = [Site.Entry("85.191.*")] }.ToUserAddresses();
 
         Assert.True(IpPattern.Parse("85.191.12.40").Contains(IPAddress.Parse("::ffff:85.191.12.40")));
+        Assert.True(IpPattern.Parse("::ffff:85.191.12.40").Contains(IPAddress.Parse("85.191.12.40")));
         Assert.True(IpPattern.Parse("85.191.0.0/16").Contains(IPAddress.Parse("85.191.255.1")));
         Assert.False(IpPattern.Parse("2a02:aa7::/32").Contains(IPAddress.Parse("85.191.0.1")));
         Assert.Throws<FormatException>(() => IpPattern.Parse("85.191"));
