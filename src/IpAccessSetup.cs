@@ -45,8 +45,8 @@ public static class IpAccessSetup
       options.Configure(configure);
     }
 
-    // See `LocalhostOutsideDevelopment`.
-    services.AddSingleton<IPostConfigureOptions<IpAccessOptions>, LocalhostOutsideDevelopment>();
+    // See `LocalhostInDevelopment`.
+    services.AddSingleton<IPostConfigureOptions<IpAccessOptions>, LocalhostInDevelopment>();
     services.AddSingleton<IValidateOptions<IpAccessOptions>, PathsAreValid>();
 
     // With ValidateOnStart, a bad ExemptPaths entry stops the host at startup rather than
@@ -187,7 +187,7 @@ public static class IpAccessSetup
   /// Turns on <see cref="IpAccessOptions.AlwaysAllowLocalhost"/> when the host is
   /// known to be running in development; anywhere else the configuration decides.
   /// </summary>
-  private sealed class LocalhostOutsideDevelopment(IHostEnvironment? environment = null) :
+  private sealed class LocalhostInDevelopment(IHostEnvironment? environment = null) :
     IPostConfigureOptions<IpAccessOptions>
   {
     /// <summary>
