@@ -37,7 +37,7 @@ public static class IpAccessSetup
     {
       // The configure delegate is registered after Bind, so values set in code win over values
       // from the configuration section.
-      options.Bind(configuration.GetSection("IpAccess"));
+      options.Bind(configuration.GetSection(IpAccessOptions.SectionName));
     }
 
     if (configure is not null)

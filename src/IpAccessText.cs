@@ -161,9 +161,6 @@ public static class IpAccessText
         // From here problem must not be null: the check above only guards the delegation, and a
         // null problem throws on this line.
         string ip = problem.Ip;
-        // Kept as a local so that both languages quote the same limit; it has to agree with
-        // whatever limit the validation enforces.
-        int maximum = 100;
 
         if (IsDanish(culture))
         {
@@ -172,7 +169,7 @@ public static class IpAccessText
                 EntryProblemKind.NoDescription =>
                     "Beskriv " + ip + ": hvem eller hvad adressen hører til, f.eks. \"Anna hjemme\" eller \"Kontor 4G\".",
                 EntryProblemKind.DescriptionTooLong =>
-                    $"Beskrivelsen af {ip} er for lang. Den må højst være {maximum} tegn.",
+                    $"Beskrivelsen af {ip} er for lang. Den må højst være {IpAccessRules.MaxDescriptionLength} tegn.",
                 EntryProblemKind.Duplicate =>
                     ip + " står på listen to gange.",
                 EntryProblemKind.NoAddresses =>
@@ -195,7 +192,7 @@ public static class IpAccessText
             EntryProblemKind.NoDescription =>
                 "Describe " + ip + ": whose or what address it is, e.g. \"Anna home\" or \"Office 4G\".",
             EntryProblemKind.DescriptionTooLong =>
-                $"The description of {ip} is too long. It can be at most {maximum} characters.",
+                $"The description of {ip} is too long. It can be at most {IpAccessRules.MaxDescriptionLength} characters.",
             EntryProblemKind.Duplicate =>
                 ip + " is on the list twice.",
             EntryProblemKind.NoAddresses =>

@@ -43,7 +43,7 @@ internal sealed class CountryDatabase : IIpList
         var database = new CountryDatabase(reader);
         if (database.Find(KnownAddress) is not { Country.Length: 2 })
         {
-            throw new IpListException("The country list does not know the country of 8.8.8.8. It was not used.");
+            throw new IpListException($"The country list does not know the country of {KnownAddress}. It was not used.");
         }
 
         return database;
