@@ -254,11 +254,10 @@ internal sealed class IpAccessMiddleware
 
     internal static string TurnedAwayPage(TurnedAway page)
     {
-        HtmlEncoder e = Html;
         bool da = IpAccessText.IsDanish(page.Culture);
         // The application name is encoded here, once; the other fixed strings are text of the page
         // itself.
-        string app = e.Encode(page.Application);
+        string app = Html.Encode(page.Application);
 
         string title = da ? app + " kan ikke åbnes herfra" : app + " cannot be opened from here";
         string heading = da
@@ -293,10 +292,10 @@ internal sealed class IpAccessMiddleware
             <body>
               <main>
                 <h1>{{heading}}</h1>
-                <p>{{e.Encode(page.Reason)}}</p>
+                <p>{{Html.Encode(page.Reason)}}</p>
                 <dl>
-                  <dt>{{yourIp}}</dt><dd>{{e.Encode(page.Address)}}</dd>
-                  <dt>{{time}}</dt><dd>{{e.Encode(page.Time)}}</dd>
+                  <dt>{{yourIp}}</dt><dd>{{Html.Encode(page.Address)}}</dd>
+                  <dt>{{time}}</dt><dd>{{Html.Encode(page.Time)}}</dd>
                 </dl>
                 <p class="small">{{noAccess}}</p>
                 <p class="small">{{ipFrom}} <a href="https://db-ip.com">DB-IP</a>.</p>
